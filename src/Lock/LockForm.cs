@@ -228,6 +228,11 @@ namespace Lock
 
 		private void keyMouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
 		{
+			// A mouse also moves over the key with no button down (a stylus does not): the key
+			// only follows while it is held.
+			if (!keyImageDown.Visible)
+				return;
+
 			// Adds the drag delta to the current position, then clamps it so the key stays between
 			// the title label and the bottom panel.
 			int newPosTop = Math.Min(keyPanel.Top + e.Y - mouseMoveStart.Y, getKeyMaxTop());
@@ -487,6 +492,8 @@ namespace Lock
 			this.Controls.Add(this.keyPanel);
 			this.Controls.Add(this.picBackground);
 			this.ForeColor = System.Drawing.Color.Navy;
+			// No frame, as on the device: the layout reads Width and Height as the client area's.
+			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
 			this.KeyPreview = true;
 			this.Location = new System.Drawing.Point(0, 0);

@@ -5,6 +5,7 @@ namespace Lock
 	/// <summary>
 	/// Class used for the OpenMsgQueue call
 	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
 	class MSGQUEUEOPTIONS
 	{
 		/// <summary>
