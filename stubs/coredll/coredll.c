@@ -121,6 +121,13 @@ void *RequestPowerNotifications(void *queue, int flags)
 	return q ? queue : NULL;
 }
 
+/* Takes the first line, which ends at end, out of the queue. Locked. */
+static void drop_line(struct object *q, char *end)
+{
+	q->used -= end + 1 - q->line;
+	memmove(q->line, end + 1, q->used);
+}
+
 /* Drops the broadcasts not asked for; true when a broadcast that was asked for is waiting. Locked. */
 static int queue_ready(struct object *q)
 {
@@ -128,8 +135,7 @@ static int queue_ready(struct object *q)
 	while ((end = memchr(q->line, '\n', q->used)) != NULL) {
 		if (strtol(q->line, NULL, 0) & q->notify)
 			return 1;
-		q->used -= end + 1 - q->line;
-		memmove(q->line, end + 1, q->used);
+		drop_line(q, end);
 	}
 	return 0;
 }
@@ -204,8 +210,7 @@ int ReadMsgQueue(void *h, unsigned char *buffer, int size, int *read, int timeou
 		memcpy(buffer, values, sizeof values);
 		*read = sizeof values;
 		*flags = 0;
-		q->used -= end + 1 - q->line;
-		memmove(q->line, end + 1, q->used);
+		drop_line(q, end);
 	}
 	pthread_mutex_unlock(&lock);
 	return ok;
