@@ -14,6 +14,7 @@ namespace Lock
 		private IntPtr m_hEvtQuit;
 		private Thread m_th;
 		private IntPtr m_hQueue;
+		private IntPtr m_hPowerNotify;
 		
 
 		private bool allowClose;
@@ -271,6 +272,8 @@ namespace Lock
 		[DllImport("coredll")]
 		private static extern IntPtr RequestPowerNotifications( IntPtr hMsgQ , PowerEventType Flags );
 		[DllImport("coredll")]
+		private static extern bool StopPowerNotifications( IntPtr h );
+		[DllImport("coredll")]
 		private static extern int WaitForSingleObject(IntPtr hHandle, int dwMilliseconds);
 		
 		private void StopPowerListening()
@@ -278,10 +281,8 @@ namespace Lock
 			try
 			{
 			// Signal the quit event . 
+			// The polling thread, which uses the queue, closes it on its way out.
 			EventModify( m_hEvtQuit , EVENT_SET );
-
-			//Let's hope it's not already closed and disposed:
-			CloseHandle( m_hQueue );
 			}
 			catch {} //Fail silently in case it's already disposed...
 		}
@@ -297,7 +298,7 @@ namespace Lock
                 MSGQUEUEOPTIONS Options = new MSGQUEUEOPTIONS();
                 Options.bReadAccess = 1;
                 m_hQueue = CreateMsgQueue("PowerEventWaitQueue", Options);
-                RequestPowerNotifications(m_hQueue, PowerEventType.PBT_TRANSITION | PowerEventType.PBT_RESUME | PowerEventType.PBT_POWERSTATUSCHANGE);
+                m_hPowerNotify = RequestPowerNotifications(m_hQueue, PowerEventType.PBT_TRANSITION | PowerEventType.PBT_RESUME | PowerEventType.PBT_POWERSTATUSCHANGE);
 
                 // Launches the polling thread .
                 m_th = new Thread(new ThreadStart(this.WaitThreadProc));
@@ -350,6 +351,7 @@ namespace Lock
 			}
 
 			// Dumps the resorces .
+			StopPowerNotifications( m_hPowerNotify );
 			CloseHandle( m_hQueue );
 			CloseHandle( m_hEvtQuit );
 		}

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the device's system library, coredll, which is not here: only the seven calls
+ * Stand-in for the device's system library, coredll, which is not here: only the eight calls
  * that LockForm makes. Events are in-process objects. The device's power manager is replaced by
  * a named pipe, $TMPDIR/<queue name> (else /tmp): each line written to it, two numbers
  * "MESSAGE FLAGS", is one power broadcast.
@@ -119,6 +119,17 @@ void *RequestPowerNotifications(void *queue, int flags)
 		q->notify = flags;
 	pthread_mutex_unlock(&lock);
 	return q ? queue : NULL;
+}
+
+/* The notification handle is the queue's own: stopping clears the broadcast types asked for. */
+int StopPowerNotifications(void *h)
+{
+	pthread_mutex_lock(&lock);
+	struct object *q = get(h, QUEUE);
+	if (q)
+		q->notify = 0;
+	pthread_mutex_unlock(&lock);
+	return q != NULL;
 }
 
 /* Takes the first line, which ends at end, out of the queue. Locked. */
