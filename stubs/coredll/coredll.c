@@ -121,15 +121,10 @@ void *RequestPowerNotifications(void *queue, int flags)
 	return q ? queue : NULL;
 }
 
-/* The notification handle is the queue's own: stopping clears the broadcast types asked for. */
+/* The notification handle is the queue's own: stopping asks it for no broadcast types. */
 int StopPowerNotifications(void *h)
 {
-	pthread_mutex_lock(&lock);
-	struct object *q = get(h, QUEUE);
-	if (q)
-		q->notify = 0;
-	pthread_mutex_unlock(&lock);
-	return q != NULL;
+	return RequestPowerNotifications(h, 0) != NULL;
 }
 
 /* Takes the first line, which ends at end, out of the queue. Locked. */
