@@ -325,7 +325,7 @@ namespace Lock
 					// The 1024-byte buffer is passed as the maximum read size.
 					POWER_BROADCAST Info = new POWER_BROADCAST( 1024 );
 					int nBytesRead , dwFlags;
-					ReadMsgQueue( m_hQueue , Info.Data , (int)Info.Data.Length , out nBytesRead , 0 , out dwFlags );
+					ReadMsgQueue( m_hQueue , Info.Data , Info.Data.Length , out nBytesRead , 0 , out dwFlags );
 
 					bool isScreenOff = ((Info.Flags & PowerState.POWER_STATE_SCREEN_OFF ) == PowerState.POWER_STATE_SCREEN_OFF);
 
